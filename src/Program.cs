@@ -185,7 +185,7 @@ namespace NativeMessagingHost
                     Log("Browser connection closed.");
 
                     // let RnW know we're closing
-                    SendByIPC(JsonConvert.SerializeObject(new { extensionId = _extensionId, nmhId =  _nativeMessagingHostId, command = "Close" }));
+                    SendByIPC(JsonConvert.SerializeObject(new { extensionId = _extensionId, nmhId =  _nativeMessagingHostId, command = "Close" })).Wait();
 
                     break;
                 }
@@ -232,10 +232,10 @@ namespace NativeMessagingHost
         /// Send a message to Read&Write using interprocess communication (IPC). Log a failure if we're unable to reach them.
         /// </summary>
         /// <param name="messageToSend">Message to send to Read&Write</param>
-        private static void SendByIPC(string messageToSend)
+        private static Task SendByIPC(string messageToSend)
         {
             // Send a message to Read&Write. Log a failure if we're unable to reach them.
-            var _ = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 try
                 {
@@ -251,8 +251,8 @@ namespace NativeMessagingHost
                 }
                 catch (Exception ex)
                 {
-                    // Failures are only logged, because this runs fire-and-forget and the caller
-                    // never observes the task.
+                    // Failures are only logged, because this runs fire-and-forget and most callers
+                    // never observe the task.
                     LogError($"IPC Send failed by extension {_extensionId}: {ex}");
                 }
             });
