@@ -121,7 +121,7 @@ namespace NativeMessagingHost
             _nativeMessagingHostId = uniqueId;
 
             // Ensure the log file is reset before the pipe is referenced and in use
-            var logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"log_{_nativeMessagingHostId}.txt");
+            var logFilePath = Path.Combine(Path.GetTempPath(), $"NativeMessagingHost_{_nativeMessagingHostId}.log");
             if (File.Exists(logFilePath))
             {
                 File.Delete(logFilePath);
