@@ -79,9 +79,7 @@ namespace NativeMessagingHost.Tests
         public void RelaysTheDesktopAppToTheBrowserAndAnswersPT()
         {
             var host = StartHost();
-            Send(host, "{\"id\":\"ext1\",\"command\":\"Hello\"}");
-            Receive(host);
-            Forwarded();
+            Register(host);
 
             SendFromDesktopApp(1, "plain text");
             Assert.Equal("plain text", Receive(host));
@@ -97,9 +95,7 @@ namespace NativeMessagingHost.Tests
         public void SendsCloseAndExitsWhenTheBrowserCloses(bool truncated)
         {
             var host = StartHost();
-            Send(host, "{\"id\":\"ext1\",\"command\":\"Hello\"}");
-            Receive(host);
-            Forwarded();
+            Register(host);
 
             if (truncated)
             {
@@ -115,9 +111,7 @@ namespace NativeMessagingHost.Tests
         public void ASecondHostClaimsTheNextNumber()
         {
             var first = StartHost();
-            Send(first, "{\"id\":\"ext1\",\"command\":\"Hello\"}");
-            Receive(first);
-            Forwarded();
+            Register(first);
 
             var second = StartHost();
             Send(second, "{\"id\":\"ext2\",\"command\":\"Hello\"}");
@@ -132,8 +126,7 @@ namespace NativeMessagingHost.Tests
             File.WriteAllText(sharedLog, new string('x', 5 * 1024 * 1024));
 
             var host = StartHost();
-            Send(host, "{\"id\":\"ext1\",\"command\":\"Hello\"}");
-            Receive(host);
+            Register(host);
 
             Assert.Equal(5 * 1024 * 1024, new FileInfo(sharedLog + ".previous").Length);
             Assert.Contains("Native messaging host started.", File.ReadAllText(sharedLog));
@@ -149,8 +142,7 @@ namespace NativeMessagingHost.Tests
             File.WriteAllText(hostLog, "left by an earlier host" + Environment.NewLine);
 
             var host = StartHost();
-            Send(host, "{\"id\":\"ext1\",\"command\":\"Hello\"}");
-            Receive(host);
+            Register(host);
 
             Assert.DoesNotContain("left by an earlier host", File.ReadAllText(hostLog));
         }
@@ -172,6 +164,14 @@ namespace NativeMessagingHost.Tests
             startInfo.Environment["TMPDIR"] = folder + "/";
             hosts.Add(Process.Start(startInfo));
             return hosts[^1];
+        }
+
+        // Registers ext1 with the host and takes its forwarded command.
+        private void Register(Process host)
+        {
+            Send(host, "{\"id\":\"ext1\",\"command\":\"Hello\"}");
+            Receive(host);
+            Forwarded();
         }
 
         private static void Send(Process host, string message)
