@@ -42,6 +42,9 @@ namespace NativeMessagingHost
         // For sending messages to Read&Write.
         private static IPCServer ipcServer = null;
 
+        // The main loop and the IPC server's thread both write to stdout. One frame is written at a time.
+        private static readonly object stdoutLock = new object();
+
         static void Main(string[] args)
         {
             LogStartupBanner();
@@ -272,9 +275,12 @@ namespace NativeMessagingHost
             Stream stdout = Console.OpenStandardOutput();
             // The 4-byte length must precede the body. Flush pushes both to the browser right away
             // rather than leaving them buffered.
-            stdout.Write(lengthBytes, 0, 4);
-            stdout.Write(encodedMessage, 0, encodedMessage.Length);
-            stdout.Flush();
+            lock (stdoutLock)
+            {
+                stdout.Write(lengthBytes, 0, 4);
+                stdout.Write(encodedMessage, 0, encodedMessage.Length);
+                stdout.Flush();
+            }
         }
 
         /// <summary>
