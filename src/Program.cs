@@ -371,8 +371,7 @@ namespace NativeMessagingHost
 
         private static string LogError(string message)
         {
-            const string level = "ERROR";
-            return Write(level, message);
+            return Write("ERROR", message);
         }
 
         private static string Write(string level, string message)
