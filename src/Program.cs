@@ -39,7 +39,7 @@ namespace NativeMessagingHost
         // An identifier for the extension. This is set when the extension connects.
         private static string _extensionId = String.Empty;
 
-        // For sending messages to Read&Write.
+        // For receiving messages from Read&Write.
         private static IPCServer ipcServer = null;
 
         // The main loop and the IPC server's thread both write to stdout. One frame is written at a time.
