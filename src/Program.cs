@@ -36,6 +36,9 @@ namespace NativeMessagingHost
         // first one connecting sets the value, using IPC to determine an unused value.
         private static int _nativeMessagingHostId = 0;
 
+        // This host's own log file, named by _nativeMessagingHostId.
+        private static string hostLogPath => Path.Combine(Path.GetTempPath(), $"NativeMessagingHost_{_nativeMessagingHostId}.log");
+
         // An identifier for the extension. This is set when the extension connects.
         private static string _extensionId = String.Empty;
 
@@ -124,10 +127,9 @@ namespace NativeMessagingHost
             _nativeMessagingHostId = uniqueId;
 
             // Ensure the log file is reset before the pipe is referenced and in use
-            var logFilePath = Path.Combine(Path.GetTempPath(), $"NativeMessagingHost_{_nativeMessagingHostId}.log");
-            if (File.Exists(logFilePath))
+            if (File.Exists(hostLogPath))
             {
-                File.Delete(logFilePath);
+                File.Delete(hostLogPath);
             }
 
             // The pipe name is read from _nativeMessagingHostId, so this must come after the id is
@@ -381,7 +383,7 @@ namespace NativeMessagingHost
             // file; afterwards each host writes its own.
             string logPath = _nativeMessagingHostId == 0 ?
                                 Path.Combine(tempDir, "NativeMessagingHost.log") :
-                                Path.Combine(tempDir, $"NativeMessagingHost_{_nativeMessagingHostId}.log");
+                                hostLogPath;
 
             // The size check and possible rollover run on every write, before appending.
             TryRollover(logPath);
